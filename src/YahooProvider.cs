@@ -1,0 +1,13 @@
+namespace Solvelin.Ace.YahooProvider
+{
+    public class YahooProvider
+    {
+        public enum ConnectionStatus
+        {
+            Offline,
+            ReadyForConnect,
+            Updated,
+            Error
+        }
+    }
+}
