@@ -334,7 +334,7 @@ namespace Solvelin.Ace.GoogleProvider
                 return null;
             }
             // Values such as "n/a", "na" or "-" mean no data and are dropped, not stored.
-            if (val == (rx)(rx_i)@"^(n/?a)|-$")
+            if (val == (rx)(rx_i)@"^(n/?a|-)$")
             {
                 return null;
             }
