@@ -353,7 +353,7 @@ namespace Solvelin.Ace.GoogleProvider
 
             try
             {
-                return conv.ConvertFromString(val);
+                return conv.ConvertFromInvariantString(val);
             }
             catch (Exception )
             {

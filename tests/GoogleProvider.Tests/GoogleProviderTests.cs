@@ -81,7 +81,12 @@ namespace Solvelin.Ace.GoogleProvider.Tests
         {
             using (Feed feed = new Feed()) {
                 feed.Body = "// [{\"t\":\"GOOG\",\"l\":\"178.35\"}, {\"t\":\"MSFT\",\"l\":\"431.2\"}]";
+                // The fetches run in the culture that Initialize was called in; one that writes
+                // decimals with a comma still reads the feed's numbers.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 GoogleProvider p = Start(feed);
+                CultureInfo.CurrentCulture = culture;
                 Assert.Null(Get(p, "goog", "last"));
                 Until(() => Get(p, "msft", "last") != null);
                 Assert.Equal(178.35, Get(p, "goog", "last"));
