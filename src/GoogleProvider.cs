@@ -254,9 +254,11 @@ namespace Solvelin.Ace.GoogleProvider
             req.CookieContainer = m_Cookies;
             req.UserAgent = "Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; Trident/5.0)";
 
-            StreamReader s = new StreamReader(req.GetResponse().GetResponseStream());
-            string response = s.ReadToEnd();
-            s.Close();
+            string response;
+            using (WebResponse resp = req.GetResponse())
+            using (StreamReader s = new StreamReader(resp.GetResponseStream())) {
+                response = s.ReadToEnd();
+            }
 
             // The response must start with a comment prefix (whitespace, "//", whitespace);
             // anything else is treated as not a quote payload and the cycle ends without touching
