@@ -35,6 +35,7 @@ namespace Solvelin.Ace.GoogleProvider
         private bool m_Enabled = false;
 
         private Timer m_Timer = new Timer();
+        private bool m_Closed = false;
 
         YahooProvider.YahooProvider.ConnectionStatus m_ConnectionStatus;
         CookieContainer m_Cookies;
@@ -220,8 +221,8 @@ namespace Solvelin.Ace.GoogleProvider
                 return;
             }
             // The timer is stopped while fetching so a slow request cannot overlap the next tick;
-            // it is restarted only after the fetch, so the interval counts from the end of one
-            // fetch to the start of the next.
+            // it is restarted only after the fetch, unless the provider was closed meanwhile, so the
+            // interval counts from the end of one fetch to the start of the next.
             m_Timer.Stop();
 
             string uri = UrlTemplate;
@@ -244,7 +245,12 @@ namespace Solvelin.Ace.GoogleProvider
                 }
             }
 
-            m_Timer.Start();
+            lock (m_Timer)
+            {
+                if (!m_Closed) {
+                    m_Timer.Start();
+                }
+            }
         }
 
         private void DoFetch (string url)
@@ -446,6 +452,7 @@ namespace Solvelin.Ace.GoogleProvider
 
             m_ConnectionStatus = YahooProvider.YahooProvider.ConnectionStatus.ReadyForConnect;
 
+            m_Closed = false;
             m_Timer.Start();
             Logger.WriteInfo("GoogleProvider initialized with {0} items and {1} fields", m_ItemsDictionary.Count, m_FieldsDictionary.Count);
             return true;
@@ -563,7 +570,11 @@ namespace Solvelin.Ace.GoogleProvider
 
         public void Close()
         {
-            m_Timer.Stop();
+            lock (m_Timer)
+            {
+                m_Closed = true;
+                m_Timer.Stop();
+            }
         }
 
         public void OnNotification(string msg)
