@@ -120,7 +120,7 @@ namespace Solvelin.Ace.GoogleProvider
             // "sec_type_code" is not in the fields file and always answers 15 for a known item.
             if (!m_FieldSymbolTranslation.ContainsKey(field)) {
                 if (field == "sec_type_code") {
-                    return (int)15;
+                    return 15;
                 }
                 return CoreResult.NotFound;
             }
