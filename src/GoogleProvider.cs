@@ -275,9 +275,7 @@ namespace Solvelin.Ace.GoogleProvider
 
             // After the match, rx.Post holds the text following the comment prefix, which is the
             // JSON array to parse.
-            string post = rx.Post;
-
-            object res_obj = fastJSON.json.ToRawObjec(post);
+            object res_obj = fastJSON.json.ToRawObjec(rx.Post);
             if (res_obj == null || !res_obj.GetType().IsArray) {
                 return;
             }
